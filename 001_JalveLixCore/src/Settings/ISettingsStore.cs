@@ -1,0 +1,10 @@
+namespace JalveLix.Core.Settings;
+
+/// <summary>
+/// Loads and saves the whole AppSettings object at once, synchronously.
+/// </summary>
+public interface ISettingsStore
+{
+    AppSettings Load();
+    void Save(AppSettings settings);
+}

@@ -274,6 +274,7 @@ public static class AddonInstaller
             Realm = saved?.Realm,
             LastEnabledUnix = saved?.LastEnabledUnix,
             SessionStartUnix = saved?.SessionStartUnix,
+            ChatLog = saved?.ChatLog,
             SavedVariablesPath = savedVariablesPath,
             BundledVersion = bundledVersion
         };

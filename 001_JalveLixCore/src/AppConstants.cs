@@ -1,0 +1,23 @@
+namespace JalveLix.Core;
+
+/// <summary>
+/// Fixed values shared by the core and the desktop app: the game's default process names and the
+/// site's page addresses.
+/// </summary>
+public static class AppConstants
+{
+    /// <summary>The JalveLix site that upload, session and auction pages live on.</summary>
+    public const string SiteUrl = "https://jalvelix.com";
+
+    /// <summary>
+    /// The game's executable is Wow.exe. This one shared list is what ProcessNames.Normalize
+    /// falls back to.
+    /// </summary>
+    public static readonly IReadOnlyList<string> DefaultGameProcesses = Array.AsReadOnly(new[] { "Wow" });
+
+    public static string UploadPageUrl(string uploadId) => SiteUrl + "/uploads/" + Uri.EscapeDataString(uploadId);
+
+    public static string SessionPageUrl(string uploadId) => SiteUrl + "/sessions/" + Uri.EscapeDataString(uploadId);
+
+    public static string AuctionPageUrl(string? scanId) => SiteUrl + "/auctions/" + Uri.EscapeDataString(scanId ?? "");
+}

@@ -15,6 +15,12 @@ public static class AppConstants
     /// </summary>
     public static readonly IReadOnlyList<string> DefaultGameProcesses = Array.AsReadOnly(new[] { "Wow" });
 
+    /// <summary>The desktop app's client id at the site's sign-in.</summary>
+    public const string AuthClientId = "jalvelix-desktop";
+
+    /// <summary>The loopback address the browser is sent back to once sign-in finishes.</summary>
+    public const string AuthRedirectUri = "http://127.0.0.1:47615/callback";
+
     public static string UploadPageUrl(string uploadId) => SiteUrl + "/uploads/" + Uri.EscapeDataString(uploadId);
 
     public static string SessionPageUrl(string uploadId) => SiteUrl + "/sessions/" + Uri.EscapeDataString(uploadId);

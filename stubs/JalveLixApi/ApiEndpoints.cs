@@ -90,7 +90,7 @@ public static class ApiEndpoints
         }));
 
         app.MapGet("/uploads", (HttpRequest request, StubState state) => Authorized(request, state, user =>
-            Results.Json(new { vods = Array.Empty<object>() })));
+            Results.Json(new { vods = state.Vods.Values.Where(vod => vod.Transfer.Owner == user.Sub).OrderBy(vod => vod.CreatedAt).Select(VideoEndpoints.Answer) })));
 
         app.MapGet("/me", (HttpRequest request, StubState state) => Authorized(request, state, user => Results.Json(Profile(user))));
 

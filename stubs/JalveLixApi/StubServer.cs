@@ -50,6 +50,7 @@ public static class StubServer
         var app = builder.Build();
         SignInEndpoints.Map(app);
         ApiEndpoints.Map(app);
+        VideoEndpoints.Map(app);
         return app;
     }
 

@@ -51,6 +51,7 @@ public static class StubServer
         SignInEndpoints.Map(app);
         ApiEndpoints.Map(app);
         VideoEndpoints.Map(app);
+        DataEndpoints.Map(app);
         return app;
     }
 

@@ -127,7 +127,7 @@ public sealed class DesktopHost : IDisposable
                 return;
             }
 
-            var failed = _ahScans.Transfers.FirstOrDefault(t => t.Status == AhScanTransferStatus.Failed);
+            var failed = _ahScans.Transfers.FirstOrDefault(t => t.Status == AhScanTransferStatus.Error);
             if (failed is not null)
             {
                 SetStatus(failed.Error ?? "Auction scan upload failed");
@@ -367,7 +367,7 @@ public sealed class DesktopHost : IDisposable
     {
         var updater = CreateAddonUpdater();
         var bundled = AddonInstaller.FindBundledAddon();
-        var roots = GameInstallLocator.ExistingInstalls(Settings, folderProbe: WindowsInstallPathProbe.FindForeverRoots());
+        var roots = GameInstallLocator.ExistingInstalls(Settings, probedRoots: WindowsInstallPathProbe.FindForeverRoots());
         AddonStatus last = null;
         // With no install root found, this falls back to the installer's own lookup.
         if (roots.Count == 0)
@@ -380,7 +380,7 @@ public sealed class DesktopHost : IDisposable
             {
                 // Stops at the first root that installs without an error, or at one where the
                 // addon was staged.
-                last = updater.SyncRoot(root, bundled, installManual: true);
+                last = updater.SyncRoot(root, bundled, force: true);
                 if (last.Installed && string.IsNullOrWhiteSpace(last.Error))
                 {
                     break;
@@ -1205,7 +1205,7 @@ public sealed class DesktopHost : IDisposable
             () => new WindowsGameProcessMonitor(ProcessNames.Normalize(Settings.GameProcessNames)).IsRunning(),
             StartupLog.Write,
             CreateAddonFeed(),
-            folderProbe: WindowsInstallPathProbe.FindForeverRoots());
+            probedRoots: WindowsInstallPathProbe.FindForeverRoots());
     }
 
     private static IAddonFeed CreateAddonFeed()

@@ -356,7 +356,7 @@ public sealed class TrayService : IDisposable
                     JalveLix.Core.Upload.AhScanTransferStatus.Uploading =>
                         "Uploading " + transfer.Percent + "%",
                     JalveLix.Core.Upload.AhScanTransferStatus.Uploaded => "Uploaded",
-                    JalveLix.Core.Upload.AhScanTransferStatus.Failed =>
+                    JalveLix.Core.Upload.AhScanTransferStatus.Error =>
                         transfer.Error ?? "Error",
                     _ => transfer.Status.ToString(),
                 };

@@ -3,10 +3,9 @@ local ADDON_NAME = ...
 
 local frame = CreateFrame("Frame")
 frame:RegisterEvent("ADDON_LOADED")
-frame:SetScript("OnEvent", function(_, _, name)
+frame:SetScript("OnEvent", function(self, _, name)
   if name ~= ADDON_NAME then return end
+  -- The game has loaded the saved table by now; create it on the first run.
   DalsaVikDB = DalsaVikDB or {}
-  DalsaVikDB.version = C_AddOns and C_AddOns.GetAddOnMetadata(ADDON_NAME, "Version") or GetAddOnMetadata(ADDON_NAME, "Version")
-  if DalsaVikDB.enabled == nil then DalsaVikDB.enabled = true end
-  frame:UnregisterEvent("ADDON_LOADED")
+  self:UnregisterEvent("ADDON_LOADED")
 end)

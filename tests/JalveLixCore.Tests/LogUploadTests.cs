@@ -39,6 +39,31 @@ public class LogUploadTests
     }
 
     [Fact]
+    public async Task A_grown_log_held_back_by_a_pause_or_a_failure_still_uploads_afterwards()
+    {
+        await using var stub = await StubServer.StartAsync();
+        var token = await Stub.SignInAsync(stub);
+        using var dir = new TempDir();
+        var log = dir.Write("Logs/WoWCombatLog-111826_210000.txt", "11/18 21:00:00.000  COMBAT_LOG_VERSION,20\n");
+        var handler = new CountingHandler();
+        var service = Service(stub, handler, token, dir);
+        var first = await service.UploadFileAsync(log, File.ReadAllBytes(log));
+        File.AppendAllText(log, "11/18 21:05:00.000  SPELL_CAST_SUCCESS\n");
+
+        service.Paused = true;
+        var paused = await service.UploadFileAsync(log, File.ReadAllBytes(log));
+        Assert.Equal(("paused", first.UploadId), (paused.Status, paused.UploadId));
+        service.Paused = false;
+        handler.FailPutsAfter = 0;
+        Assert.Equal("failed", (await service.UploadFileAsync(log, File.ReadAllBytes(log))).Status);
+
+        handler.FailPutsAfter = int.MaxValue;
+        var uploaded = await service.UploadFileAsync(log, File.ReadAllBytes(log));
+        Assert.Equal("parsed", uploaded.Status);
+        Assert.NotEqual(first.UploadId, uploaded.UploadId);
+    }
+
+    [Fact]
     public async Task A_log_over_one_part_goes_up_in_parts_and_resumes_from_its_checkpoint()
     {
         await using var stub = await StubServer.StartAsync(new StubOptions { PartSize = 1024 });

@@ -33,17 +33,19 @@ public sealed class MemoryUploadHistory : IUploadHistory
         var prior = _records.Where(item => SamePath(item.SourcePath, record.SourcePath)).ToList();
         _records.RemoveAll(item => SamePath(item.SourcePath, record.SourcePath));
 
-        // Every hash a replaced row carried joins the dedup set, whatever that row's status was.
+        // The hash of a replaced row that reached the site joins the dedup set; one that was
+        // paused, blocked, failed or pending did not reach it and may still be uploaded.
         foreach (var item in prior)
-            if (!string.IsNullOrWhiteSpace(item.SourceHash))
+            if (!string.IsNullOrWhiteSpace(item.SourceHash) && item.Status is not ("paused" or "blocked" or "failed" or "pending"))
                 _hashes.Add(item.SourceHash);
 
         var saved = Merge(prior, record);
         _records.Add(saved);
 
-        // Only a row with both an upload id and a hash reaches the ledger. Size is unknown here
-        // and stored as 0.
-        if (!string.IsNullOrWhiteSpace(saved.UploadId) && !string.IsNullOrWhiteSpace(saved.SourceHash))
+        // Only a row that brings its own upload id and a hash reaches the ledger: an id merged
+        // from an earlier row does not put a paused or failed hash on the site. Size is unknown
+        // here and stored as 0.
+        if (!string.IsNullOrWhiteSpace(record.UploadId) && !string.IsNullOrWhiteSpace(saved.SourceHash))
             Remember(new LedgerEntry
             {
                 Path = saved.SourcePath,

@@ -48,6 +48,7 @@ public static class ApiEndpoints
             return Results.Json(Offer(created.Transfer, request, new { uploadId = created.Id, status = created.Status, filename = body.Filename, superseded = created.Superseded, sessionLabel = created.SessionLabel, headers }));
         }));
 
+        // Upload URLs carry their own unguessable token, as presigned storage URLs do: no bearer.
         app.MapPut("/put/{token}/{part:int}", async (string token, int part, HttpContext context, StubState state) =>
         {
             using var buffer = new MemoryStream();

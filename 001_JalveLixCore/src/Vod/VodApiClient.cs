@@ -77,10 +77,10 @@ public sealed class VodApiClient
     {
         foreach (var match in matches)
         {
-            var server = FindServerVod(vods, match.Video, match.Log.UploadId);
-            if (server is not { Status: "uploaded", VodId: { Length: > 0 } vodId } || AlreadyUploaded(match.Video, match.Log.UploadId))
-                continue;
             var identity = VodIdentity.FromCandidate(match.Video, computeFingerprint: true);
+            var server = FindServerVod(vods, match.Video, match.Log.UploadId);
+            if (server is not { Status: "uploaded", VodId: { Length: > 0 } vodId } || Known(identity, match.Log.UploadId))
+                continue;
             _history.Add(match.Video.VideoPath, server.UploadId ?? match.Log.UploadId ?? "", vodId, new VodIdentity
             {
                 VideoPath = identity.VideoPath, Size = identity.Size, LastWrite = identity.LastWrite,

@@ -1,8 +1,8 @@
 namespace JalveLix.Core;
 
 /// <summary>
-/// Fixed values shared by the core and the desktop app: the game's default process names and the
-/// site's page addresses.
+/// Fixed values shared by the core and the desktop app: the game's default process names, the
+/// site's page addresses, and the sign-in client id and redirect.
 /// </summary>
 public static class AppConstants
 {

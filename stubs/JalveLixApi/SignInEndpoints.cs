@@ -34,10 +34,10 @@ public static class SignInEndpoints
                 switch (form["grant_type"].ToString())
                 {
                     case "authorization_code":
-                        var sub = state.RedeemCode(form["code"].ToString(), form["redirect_uri"], form["client_id"], form["code_verifier"], out var clientId);
+                        var sub = state.RedeemCode(form["code"].ToString(), form["redirect_uri"], form["client_id"], form["code_verifier"]);
                         return sub is null
                             ? StubServer.Error(400, "invalid_grant", "The sign-in code is not valid.")
-                            : Results.Json(state.IssueTokens(sub, clientId!));
+                            : Results.Json(state.IssueTokens(sub, form["client_id"].ToString()));
                     case "refresh_token":
                         var refreshToken = form["refresh_token"].ToString();
                         return state.Refresh(refreshToken) is { } grant

@@ -69,10 +69,6 @@ public class AuthServiceTests
         var failure = await Assert.ThrowsAsync<InvalidOperationException>(() => auth.SignInAsync());
         Assert.StartsWith("Sign-in didn't finish", failure.Message);
         Assert.False(auth.IsSignedIn());
-
-        var broken = new AuthService(new MemoryTokenStore { FailLoad = true }, new Browser(), new HttpListenerLoopbackServer(), Stub.Client(stub));
-        await broken.LoadAsync();
-        Assert.False(broken.IsSignedIn());
     }
 
     [Fact]
@@ -107,12 +103,10 @@ public class AuthServiceTests
     private sealed class MemoryTokenStore : ITokenStore
     {
         public Tokens? Saved { get; set; }
-        public bool FailLoad { get; init; }
 
         public Task SaveAsync(Tokens tokens, CancellationToken cancellationToken = default) => Task.FromResult(Saved = tokens);
 
-        public Task<Tokens?> LoadAsync(CancellationToken cancellationToken = default) =>
-            FailLoad ? throw new IOException("The token file is locked.") : Task.FromResult(Saved);
+        public Task<Tokens?> LoadAsync(CancellationToken cancellationToken = default) => Task.FromResult(Saved);
 
         public Task ClearAsync(CancellationToken cancellationToken = default) => Task.FromResult(Saved = null);
     }

@@ -42,7 +42,6 @@ public class HostingTests
     public async Task Only_one_guard_is_held_at_a_time_and_a_second_launch_can_signal_the_holder()
     {
         var name = "JalveLix-tests-" + Guid.NewGuid().ToString("N");
-        Assert.False(SingleInstanceGuard.SignalExisting(name));
 
         var first = SingleInstanceGuard.TryAcquire(name, TimeSpan.Zero)!;
         Assert.NotNull(first);

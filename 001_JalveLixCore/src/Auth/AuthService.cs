@@ -31,17 +31,10 @@ public sealed class AuthService
 
     public bool IsSignedIn() => Current is not null;
 
-    /// <summary>Loads the saved tokens; a store that cannot be read counts as signed out.</summary>
+    /// <summary>Loads the saved tokens; the store answers null when there are none it can read.</summary>
     public async Task LoadAsync(CancellationToken cancellationToken = default)
     {
-        try
-        {
-            Current = await _store.LoadAsync(cancellationToken).ConfigureAwait(false);
-        }
-        catch (Exception exception) when (exception is not OperationCanceledException)
-        {
-            Current = null;
-        }
+        Current = await _store.LoadAsync(cancellationToken).ConfigureAwait(false);
     }
 
     public async Task SignInAsync(CancellationToken cancellationToken = default)

@@ -55,15 +55,6 @@ public sealed class SingleInstanceGuard : IDisposable
     {
         try
         {
-            // Nobody holds the guard when its lock can be taken.
-            using (new FileStream(LockPath(name), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None))
-                return false;
-        }
-        catch (IOException)
-        {
-        }
-        try
-        {
             using var client = new NamedPipeClientStream(".", name + ".signal", PipeDirection.Out, PipeOptions.CurrentUserOnly);
             client.Connect(3000);
             client.WriteByte(1);

@@ -58,6 +58,19 @@ public class AuthServiceTests
         Assert.Null(stale.Saved);
     }
 
+    [Fact]
+    public async Task A_new_sign_in_ends_one_whose_browser_was_closed()
+    {
+        await using var stub = await StubServer.StartAsync();
+        var auth = new AuthService(new MemoryTokenStore(), new Browser { CloseNext = true }, new HttpListenerLoopbackServer(), Stub.Client(stub));
+
+        var abandoned = auth.SignInAsync();
+        await auth.SignInAsync();
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => abandoned);
+        Assert.True(auth.IsSignedIn());
+    }
+
     [Theory]
     [InlineData("state")]
     [InlineData("code_challenge")]
@@ -88,8 +101,16 @@ public class AuthServiceTests
     /// <summary>Follows the authorize URL with an HttpClient, as a browser would; can spoil one parameter first.</summary>
     private sealed class Browser(string? spoil = null) : IBrowserLauncher
     {
+        /// <summary>Leaves the next sign-in page unanswered, as when the user closes the tab.</summary>
+        public bool CloseNext { get; set; }
+
         public async Task OpenAsync(Uri url, CancellationToken cancellationToken = default)
         {
+            if (CloseNext)
+            {
+                CloseNext = false;
+                return;
+            }
             var query = HttpUtility.ParseQueryString(url.Query);
             if (spoil == "state")
                 query["state"] = "forged";

@@ -16,6 +16,9 @@ public sealed class AuthService
     private readonly HttpClient _http;
     private readonly IClock _clock;
     private readonly SemaphoreSlim _refreshGate = new(1, 1);
+    private readonly SemaphoreSlim _listenerGate = new(1, 1);
+    private readonly object _signInGate = new();
+    private CancellationTokenSource? _waitingSignIn;
 
     public AuthService(ITokenStore store, IBrowserLauncher browser, ILoopbackServer loopback, HttpClient http, IClock? clock = null)
     {
@@ -52,17 +55,36 @@ public sealed class AuthService
             .Add("code_challenge_method", PkcePair.Method);
 
         using var listening = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+        lock (_signInGate)
+        {
+            // A sign-in whose browser tab was closed still waits on the loopback port: this one ends it.
+            _waitingSignIn?.Cancel();
+            _waitingSignIn = listening;
+        }
         Uri callback;
         try
         {
+            // One listener at a time: the one just ended lets go of the port once it has closed.
+            await _listenerGate.WaitAsync(listening.Token).ConfigureAwait(false);
             // The listener is up before the browser is sent to the sign-in page.
             var waiting = _loopback.WaitForCallbackAsync(redirect, listening.Token);
-            await _browser.OpenAsync(new Uri(_http.BaseAddress!, "/oauth2/authorize?" + query), cancellationToken).ConfigureAwait(false);
-            callback = await waiting.ConfigureAwait(false);
+            try
+            {
+                await _browser.OpenAsync(new Uri(_http.BaseAddress!, "/oauth2/authorize?" + query), cancellationToken).ConfigureAwait(false);
+                callback = await waiting.ConfigureAwait(false);
+            }
+            finally
+            {
+                listening.Cancel();
+                await Task.WhenAny(waiting).ConfigureAwait(false);
+                _listenerGate.Release();
+            }
         }
         finally
         {
-            listening.Cancel();
+            lock (_signInGate)
+                if (_waitingSignIn == listening)
+                    _waitingSignIn = null;
         }
 
         var answer = QueryString.FromUri(callback);

@@ -17,17 +17,22 @@ public class AddonFeedTests
         await using var stub = await StubServer.StartAsync(new StubOptions { AddonFolder = published });
         var latest = new Uri(stub.Address, "/download/addon/latest.json").AbsoluteUri;
 
-        AddonStatus SyncWith(HttpMessageHandler handler, string name)
+        AddonStatus SyncWith(HttpMessageHandler handler, string name, bool running = false, bool allowDownload = true)
         {
             var gameRoot = Path.Combine(dir.Path, name, "_forever_");
             Directory.CreateDirectory(Path.Combine(gameRoot, "Logs"));
             var settings = new AppSettings { ExtraFolders = [Path.Combine(gameRoot, "Logs")] };
             var feed = new HttpAddonFeed(new HttpClient(handler), latest);
-            return Assert.Single(new AddonAutoUpdate(bundled, Path.Combine(dir.Path, name, "stage"), feed: feed).Sync(settings));
+            return Assert.Single(new AddonAutoUpdate(bundled, Path.Combine(dir.Path, name, "stage"), () => running, feed: feed).Sync(settings, allowDownload));
         }
 
         Assert.Equal("0.2.0", SyncWith(new HttpClientHandler(), "verified").InstalledVersion);
         Assert.Equal("0.1.16", SyncWith(new TamperingHandler(), "tampered").InstalledVersion);
+
+        // A newer feed addon staged while the game runs is neither replaced nor overwritten by the bundled one.
+        Assert.Equal("staged", SyncWith(new HttpClientHandler(), "staged", running: true).Action);
+        Assert.Equal("0.2.0", SyncWith(new HttpClientHandler(), "staged", running: true, allowDownload: false).StagedVersion);
+        Assert.Equal("0.2.0", SyncWith(new HttpClientHandler(), "staged", allowDownload: false).InstalledVersion);
     }
 
     /// <summary>Changes one byte of every zip it downloads, as a broken or altered download would.</summary>

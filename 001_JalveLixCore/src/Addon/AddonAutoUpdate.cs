@@ -119,14 +119,20 @@ public sealed class AddonAutoUpdate
         // has exited.
         if (_isGameRunning())
         {
+            // A staged copy at or above the source's version stays staged: an older source does
+            // not replace it.
+            if (HasStaged(gameRoot, desiredVersion))
+                return WithAction(Annotate(current, gameRoot), StagedAction);
             var staged = Stage(gameRoot, sourceDirectory, desiredVersion);
             _log($"addon-staged version={desiredVersion} root={gameRoot}");
             return staged;
         }
 
-        // Any older staged copy is applied first and the source is installed on top of it, so the
-        // source version is what ends up in place.
-        ApplyStaged(gameRoot);
+        // Any staged copy is applied first. One at or above the source's version stays in place;
+        // an older one gets the source installed on top of it.
+        var applied = ApplyStaged(gameRoot);
+        if (applied.Action == UpdatedAction && AddonInstaller.CompareVersions(applied.InstalledVersion ?? "", desiredVersion) >= 0)
+            return applied;
         var installed = AddonInstaller.InstallTo(gameRoot, sourceDirectory);
         // This is decided from the state before the install: a root without the addon reports
         // installed, otherwise updated.

@@ -55,7 +55,10 @@ public class LogUploadTests
         Assert.Equal(("paused", first.UploadId), (paused.Status, paused.UploadId));
         service.Paused = false;
         handler.FailPutsAfter = 0;
-        Assert.Equal("failed", (await service.UploadFileAsync(log, File.ReadAllBytes(log))).Status);
+        var failed = await service.UploadFileAsync(log, File.ReadAllBytes(log));
+        Assert.Equal(("failed", first.UploadId), (failed.Status, failed.UploadId));
+        // Read back after a restart, the failed row's earlier upload id does not mark its content uploaded.
+        Assert.False(new JsonUploadHistory(Path.Combine(dir.Path, "history.json")).HasHash(failed.SourceHash));
 
         handler.FailPutsAfter = int.MaxValue;
         var uploaded = await service.UploadFileAsync(log, File.ReadAllBytes(log));

@@ -59,8 +59,9 @@ public static class AddonInstaller
     internal static string NormalizeFolderPath(string logFolder)
     {
         // Trailing separators are dropped first so LeafName and ParentPath see the last real
-        // segment.
+        // segment. A bare drive root keeps its separator, so it stays that drive's root.
         var trimmed = logFolder.Trim().TrimEnd('\\', '/');
+        if (trimmed.Length == 2 && char.IsLetter(trimmed[0]) && trimmed[1] == ':') trimmed += "\\";
         // Drive-letter and UNC paths are returned as typed, without GetFullPath, so their form
         // does not depend on the host's path rules or current directory.
         if (LooksLikeWindowsRooted(trimmed))

@@ -217,7 +217,7 @@ public static class AhScanParser
             {
                 ScannedAtUnix = ts,
                 ScannedAt = DateTimeOffset.FromUnixTimeSeconds(ts)
-                    .UtcDateTime.ToString("yyyy-MM-ddTHH:mm:ssZ"),
+                    .UtcDateTime.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture),
                 Realm = AhRuleset.FirstNonEmpty(scan.GetString("realm") ?? "", rootRealm),
                 Faction = scan.GetString("faction") ?? "",
                 Ruleset = AhRuleset.Normalize(

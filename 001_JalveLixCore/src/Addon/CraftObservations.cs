@@ -94,7 +94,7 @@ public sealed class CraftObservations
                 {
                     // Map coordinates keep one decimal (45.67 becomes 45.7). Every other number is
                     // truncated to long.
-                    case double d: row[key] = key is "x" or "y" ? Math.Round(d, 1) : (long)d; break;
+                    case double d: row[key] = key is "x" or "y" ? Math.Round(d, 1) : (object)(long)d; break;
                     case string s: row[key] = s; break;
                     case bool b: row[key] = b; break;
                 }

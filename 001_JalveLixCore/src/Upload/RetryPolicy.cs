@@ -56,10 +56,11 @@ public sealed class RetryPolicy
             return false;
         if (exception is ApiException api)
         {
-            // Quota, missing-resource, and conflict-ish answers will not change on a retry.
-            if (api.StatusCode is 400 or 401 or 403 or 404 or 409)
+            // Quota, missing-resource, and conflict-ish answers will not change on a retry, nor will a
+            // 429 that states a quota.
+            if (api.StatusCode is 400 or 401 or 403 or 404 or 409 || QuotaMessages.TryExplain(api, out _))
                 return false;
-            // Any 5xx, 408 and 429 are retried. Other 4xx codes are not.
+            // Any 5xx, 408 and any other 429 are retried. Other 4xx codes are not.
             return api.StatusCode >= 500 || api.StatusCode == 408 || api.StatusCode == 429;
         }
         // HttpClient timeouts surface as TaskCanceledException, so they count as transient.

@@ -187,18 +187,20 @@ public sealed class DesktopHost : IDisposable
             new JsonVodUploadHistory(Path.Combine(root, "vod-history.json")));
         var engine = new LogWatchEngine(settings.ToWatchOptions());
         var processTracker = CreateProcessTracker(settings);
+        // The scan uploader reads the host's current tracker and settings, which a save replaces.
+        DesktopHost host = null;
         var ahScans = new AhScanUploader(
             http,
             ct => auth.GetIdTokenAsync(ct),
             new JsonAhScanHistory(Path.Combine(root, "ah-scan-history.json")),
             auth.IsSignedIn,
-            () => processTracker.IsRunning,
-            () => settings.AuctionRuleset);
+            () => host._processTracker.IsRunning,
+            () => host.Settings.AuctionRuleset);
         var craft = new CraftUploader(http, ct => auth.GetIdTokenAsync(ct), Path.Combine(root, "craft-upload-state.json"));
         var characters = new CharacterUploader(http, ct => auth.GetIdTokenAsync(ct), Path.Combine(root, "character-upload-state.json"));
         var chat = new ChatLogUploader(api, Path.Combine(root, "chat-upload-state.json"));
         var lootDrops = new LootDropUploader(api, Path.Combine(root, "loot-drop-upload-state.json"));
-        return new DesktopHost(settingsStore, auth, profileClient, uploads, vodUploads, ahScans, craft, characters, chat, lootDrops, engine, processTracker, settings, CreateUpdater(settings), CreateVodDetector(settings));
+        return host = new DesktopHost(settingsStore, auth, profileClient, uploads, vodUploads, ahScans, craft, characters, chat, lootDrops, engine, processTracker, settings, CreateUpdater(settings), CreateVodDetector(settings));
     }
 
     public async Task StartAsync()
@@ -1208,11 +1210,13 @@ public sealed class DesktopHost : IDisposable
             probedRoots: WindowsInstallPathProbe.FindForeverRoots());
     }
 
+    // A separate client with a 15-second timeout, so feed requests do not inherit the API
+    // client's six-hour one. Every feed shares it.
+    private static readonly HttpClient AddonFeedHttp = new() { Timeout = TimeSpan.FromSeconds(15) };
+
     private static IAddonFeed CreateAddonFeed()
     {
-        // A separate client with a 15-second timeout, so feed requests do not inherit the API
-        // client's six-hour one.
-        return new HttpAddonFeed(new HttpClient { Timeout = TimeSpan.FromSeconds(15) });
+        return new HttpAddonFeed(AddonFeedHttp);
     }
 
     private static GameProcessTracker CreateProcessTracker(AppSettings settings)
@@ -1401,9 +1405,13 @@ public sealed class DesktopHost : IDisposable
             return;
         }
 
-        // Set before the await and cleared only when the apply throws. While it stays set, neither
-        // the tick, a power resume nor Dispose starts a second apply.
-        _applyingUpdate = true;
+        // Set before the await, atomically with its check, and cleared only when the apply throws.
+        // While it stays set, neither the tick, a power resume nor Dispose starts a second apply.
+        if (Interlocked.CompareExchange(ref _applyingUpdate, true, false))
+        {
+            return;
+        }
+
         try
         {
             WriteUpdateNotice(_updater.PendingVersion);

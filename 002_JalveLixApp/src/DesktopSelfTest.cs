@@ -282,6 +282,8 @@ internal static class DesktopSelfTest
         // The fake root gets a Logs folder, which the settings list as an extra folder, and a
         // Wow.exe file that holds only placeholder text.
         var root = Path.Combine(dataDir, "self-test-auto", "_games", "WoW");
+        // A fake root left by an earlier run is removed, so the first sync below is a fresh install.
+        if (Directory.Exists(root)) Directory.Delete(root, true);
         var gameRoot = Path.Combine(root, "_forever_");
         Directory.CreateDirectory(Path.Combine(gameRoot, "Logs"));
         File.WriteAllText(Path.Combine(gameRoot, "Wow.exe"), "fake");

@@ -218,7 +218,7 @@ public sealed partial class SettingsWindow : Window
             var name = Path.GetFileName(record.SourcePath);
             if (record.SiteUrl != null)
             {
-                var link = new Hyperlink { NavigateUri = new Uri(record.SiteUrl) };
+                var link = new Hyperlink();
                 link.Inlines.Add(new Run { Text = name });
                 link.Click += (_, _) => _host.OpenUpload(record);
                 row.Inlines.Add(link);
@@ -296,13 +296,23 @@ public sealed partial class SettingsWindow : Window
         // Sign-in failures are ignored, but the button is always re-enabled and the view redrawn.
         try { await _host.SignInAsync(); }
         catch (Exception) { }
-        finally { SignInButton.IsEnabled = true; Render(); }
+        finally { SignInButton.IsEnabled = true; ShowShareEconomy(); Render(); }
     }
 
     private async void SignOut_Click(object sender, RoutedEventArgs e)
     {
-        try { await _host.SignOutAsync(); Render(); }
+        try { await _host.SignOutAsync(); ShowShareEconomy(); Render(); }
         catch (Exception ex) { StartupLog.Crash("SettingsWindow.SignOut (handled)", ex); }
+    }
+
+    // After a sign-in or sign-out the sharing box shows the profile's value, and is usable only
+    // while signed in.
+    private void ShowShareEconomy()
+    {
+        _loadingShare = true;
+        ShareEconomy.IsChecked = _host.Profile?.ShareEconomy ?? true;
+        ShareEconomy.IsEnabled = _host.IsSignedIn;
+        _loadingShare = false;
     }
 
     private async void UploadLog_Click(object sender, RoutedEventArgs e)
@@ -379,10 +389,10 @@ public sealed partial class SettingsWindow : Window
                 StartupLog.Crash(
                     $"SettingsWindow.AhScanRow (handled) row={index}/{scans.Count} status={scan.Status} percent={scan.Percent}"
                     + $" hasScanId={!string.IsNullOrWhiteSpace(scan.ScanId)} errorLength={scan.Error?.Length ?? 0}"
-                    + $" placeLength={scan.Snapshot.DisplayPlace.Length}",
+                    + $" placeLength={scan.Snapshot?.DisplayPlace?.Length ?? 0}",
                     e);
                 // A placeholder keeps the remaining rows; if even that throws, the row is skipped.
-                try { AhScanList.Children.Add(new TextBlock { Text = "Scan " + scan.Snapshot.ScannedAt + " (row could not be shown)" }); }
+                try { AhScanList.Children.Add(new TextBlock { Text = "Scan " + scan.Snapshot?.ScannedAt + " (row could not be shown)" }); }
                 catch (Exception) { }
             }
         }
@@ -446,11 +456,15 @@ public sealed partial class SettingsWindow : Window
     {
         // Apply the folder settings first so a newly added custom folder is used.
         ApplyFolderSettings();
-        // The finally block re-enables the button and redraws even when InstallAddon throws.
+        // A failure is logged, and the finally block re-enables the button and redraws.
         InstallAddonButton.IsEnabled = false;
         try
         {
             _host.InstallAddon();
+        }
+        catch (Exception ex)
+        {
+            StartupLog.Crash("SettingsWindow.InstallAddon (handled)", ex);
         }
         finally
         {

@@ -182,10 +182,11 @@ public sealed class TrayService : IDisposable
         string text = string.IsNullOrWhiteSpace(_host.Status)
             ? "JalveLix"
             : _host.Status;
-        // Example: a 200-character status becomes 117 characters plus "…", which is 118.
-        if (text.Length > 120)
+        // The tip holds 127 characters: "JalveLix", a newline and at most 117 of status. Example: a
+        // 200-character status becomes 116 characters plus "…", which is 117.
+        if (text.Length > 117)
         {
-            text = text[..117] + "…";
+            text = text[..116] + "…";
         }
 
         return "JalveLix" + Environment.NewLine + text;

@@ -24,7 +24,13 @@ public sealed class WindowsGameProcessMonitor : IGameProcessMonitor
             string process = name.EndsWith(".exe", StringComparison.OrdinalIgnoreCase)
                 ? name[..^4]
                 : name;
-            if (Process.GetProcessesByName(process).Length > 0)
+            Process[] found = Process.GetProcessesByName(process);
+            foreach (Process each in found)
+            {
+                each.Dispose();
+            }
+
+            if (found.Length > 0)
             {
                 return true;
             }

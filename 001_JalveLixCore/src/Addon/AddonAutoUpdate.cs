@@ -132,7 +132,7 @@ public sealed class AddonAutoUpdate
         // an older one gets the source installed on top of it.
         var applied = ApplyStaged(gameRoot);
         if (applied.Action == UpdatedAction && AddonInstaller.CompareVersions(applied.InstalledVersion ?? "", desiredVersion) >= 0)
-            return applied;
+            return WithAction(applied, current.Installed ? UpdatedAction : InstalledAction);
         var installed = AddonInstaller.InstallTo(gameRoot, sourceDirectory);
         // This is decided from the state before the install: a root without the addon reports
         // installed, otherwise updated.

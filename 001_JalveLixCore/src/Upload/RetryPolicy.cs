@@ -56,8 +56,8 @@ public sealed class RetryPolicy
             return false;
         if (exception is ApiException api)
         {
-            // Quota, missing-resource, and conflict-ish answers will not change on a retry, nor will a
-            // 429 that states a quota.
+            // Quota, missing-resource, and conflict-ish answers will not change on a retry, nor
+            // will a 429 that states a quota.
             if (api.StatusCode is 400 or 401 or 403 or 404 or 409 || QuotaMessages.TryExplain(api, out _))
                 return false;
             // Any 5xx, 408 and any other 429 are retried. Other 4xx codes are not.

@@ -44,7 +44,8 @@ public sealed class MemoryUploadHistory : IUploadHistory
 
         // Only a row that brings its own upload id and a hash, and was not paused, blocked or
         // failed, reaches the ledger: an id merged from an earlier row, or read back with such a
-        // row from the file, does not put its hash on the site. Size is unknown here and stored as 0.
+        // row from the file, does not put its hash on the site. Size is unknown here and stored
+        // as 0.
         if (!string.IsNullOrWhiteSpace(record.UploadId) && !string.IsNullOrWhiteSpace(saved.SourceHash) && record.Status is not ("paused" or "blocked" or "failed"))
             Remember(new LedgerEntry
             {

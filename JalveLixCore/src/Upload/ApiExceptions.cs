@@ -1,7 +1,3 @@
-using System.Net.Http.Json;
-using System.Text.Json;
-using JalveLix.Core.Auth;
-
 namespace JalveLix.Core.Upload;
 
 /// <summary>

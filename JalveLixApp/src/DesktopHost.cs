@@ -355,7 +355,7 @@ public sealed class DesktopHost : IDisposable
         return new AddonStatus
         {
             Installed = statuses.Any(status => status.Installed),
-            BundledVersion = "0.1.16",
+            BundledVersion = AddonInstaller.BundledVersion,
             SummaryOverride = CreateAddonUpdater().CombinedSummary(Settings),
         };
     }

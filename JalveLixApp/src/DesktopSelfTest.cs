@@ -244,12 +244,12 @@ internal static class DesktopSelfTest
         {
             throw new InvalidOperationException(install.Error ?? "Addon install did not report success.");
         }
-        // The expected version is pinned to the bundled add-on. It has to change with every add-on
-        // release, or this check and the auto-update checks fail.
-        if (!string.Equals(install.InstalledVersion, "0.1.16", StringComparison.Ordinal))
+        // The expected version is AddonInstaller.BundledVersion, which has to change with every
+        // add-on release, or this check and the auto-update checks fail.
+        if (!string.Equals(install.InstalledVersion, AddonInstaller.BundledVersion, StringComparison.Ordinal))
         {
             throw new InvalidOperationException(
-                $"Installed addon version was {install.InstalledVersion}, expected 0.1.16.");
+                $"Installed addon version was {install.InstalledVersion}, expected {AddonInstaller.BundledVersion}.");
         }
 
         // Pretend the addon has been running in the game, and read it back.
@@ -302,10 +302,10 @@ internal static class DesktopSelfTest
 
         // First run: nothing installed, so it installs quietly.
         var first = sync.Sync(settings);
-        if (first.Count != 1 || first[0].Action != "installed" || first[0].InstalledVersion != "0.1.16")
+        if (first.Count != 1 || first[0].Action != "installed" || first[0].InstalledVersion != AddonInstaller.BundledVersion)
         {
             throw new InvalidOperationException(
-                $"First-run auto-install did not install 0.1.16: {first.FirstOrDefault()?.Summary ?? "no result"}");
+                $"First-run auto-install did not install {AddonInstaller.BundledVersion}: {first.FirstOrDefault()?.Summary ?? "no result"}");
         }
 
         // An unrelated addon in the neighbouring folder is never touched.
@@ -322,7 +322,7 @@ internal static class DesktopSelfTest
             "## Interface: 16001\n## Version: 0.0.1\n");
 
         var second = sync.Sync(settings);
-        if (second.Count != 1 || second[0].InstalledVersion != "0.1.16")
+        if (second.Count != 1 || second[0].InstalledVersion != AddonInstaller.BundledVersion)
         {
             throw new InvalidOperationException("Auto-update did not replace 0.0.1 with 0.1.16.");
         }
@@ -368,7 +368,7 @@ internal static class DesktopSelfTest
         var applied = busy.ApplyStaged(gameRoot);
         // ApplyStaged runs only after the probe reports the game closed; the staged copy must then
         // become the live add-on.
-        if (applied.InstalledVersion != "0.1.16")
+        if (applied.InstalledVersion != AddonInstaller.BundledVersion)
         {
             throw new InvalidOperationException("Staged update was not applied after the fake game exited.");
         }

@@ -106,7 +106,7 @@ public sealed class AddonAutoUpdate
 
         // The version comes from the source's .toc. A fixed fallback is used when the field is
         // absent.
-        var desiredVersion = AddonInstaller.ReadTocField(Path.Combine(sourceDirectory, "DalsaVik.toc"), "Version") ?? "0.1.16";
+        var desiredVersion = AddonInstaller.ReadTocField(Path.Combine(sourceDirectory, "DalsaVik.toc"), "Version") ?? AddonInstaller.BundledVersion;
         var current = AddonInstaller.GetStatusForGameRoot(gameRoot, desiredVersion);
 
         // The install is skipped only when its version is at least the desired one and nothing at
@@ -286,7 +286,7 @@ public sealed class AddonAutoUpdate
     /// <summary>The bundled addon's version, or a fallback version if no usable bundled copy is present.</summary>
     private string? BundledVersion() => UsableBundledDirectory() is { } dir
         ? AddonInstaller.ReadTocField(Path.Combine(dir, "DalsaVik.toc"), "Version")
-        : "0.1.16";
+        : AddonInstaller.BundledVersion;
 
     private string StageDirectory(string gameRoot)
     {
@@ -315,7 +315,7 @@ public sealed class AddonAutoUpdate
     {
         var summary = status.Summary;
         if (action == StagedAction)
-            summary = "DalsaVik " + (status.StagedVersion ?? status.BundledVersion ?? "0.1.16") + " is staged for " + status.GameRoot + " and will be applied when the game exits.";
+            summary = "DalsaVik " + (status.StagedVersion ?? status.BundledVersion ?? AddonInstaller.BundledVersion) + " is staged for " + status.GameRoot + " and will be applied when the game exits.";
         // SummaryOverride is set only for staged rows. Every other action clears it so the
         // status's own Summary applies.
         return status with { Action = action, SummaryOverride = action == StagedAction ? summary : null };

@@ -106,9 +106,9 @@ public sealed class HttpAddonFeed : IAddonFeed
         if (!response.IsSuccessStatusCode) return null;
         using var doc = JsonDocument.Parse(response.Content.ReadAsStringAsync().GetAwaiter().GetResult());
         var root = doc.RootElement;
-        var version = root.TryGetProperty("version", out var version0) ? version0.GetString() : null;
-        var sha = root.TryGetProperty("sha256", out var sha256) ? sha256.GetString() : null;
-        var url = root.TryGetProperty("url", out var url0) ? url0.GetString() : null;
+        var version = root.TryGetProperty("version", out var versionElement) ? versionElement.GetString() : null;
+        var sha = root.TryGetProperty("sha256", out var shaElement) ? shaElement.GetString() : null;
+        var url = root.TryGetProperty("url", out var urlElement) ? urlElement.GetString() : null;
         // All three fields must be non-blank. A field that is present but not a JSON string makes
         // GetString throw.
         if (string.IsNullOrWhiteSpace(version) || string.IsNullOrWhiteSpace(sha) || string.IsNullOrWhiteSpace(url))

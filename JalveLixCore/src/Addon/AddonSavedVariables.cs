@@ -71,7 +71,6 @@ public static class AddonSavedVariables
     {
         var length = lua.Length;
         var i = 0;
-        var needle = name;
         while (i < length)
         {
             // The table name inside a -- comment is not an assignment.
@@ -84,9 +83,9 @@ public static class AddonSavedVariables
             // The name must match exactly (ordinal) and end at an identifier boundary, so
             // DalsaVikDBX is not taken. A match not followed by = { is passed over and the scan
             // continues.
-            if (StartsWithIdent(lua, i, needle) && IsIdentBoundary(lua, i + needle.Length))
+            if (StartsWithIdent(lua, i, name) && IsIdentBoundary(lua, i + name.Length))
             {
-                var j = i + needle.Length;
+                var j = i + name.Length;
                 j = SkipWsAndComments(lua, j);
                 if (j < length && lua[j] == '=')
                 {

@@ -57,24 +57,24 @@ public sealed record AddonStatus
             }
 
             var version = InstalledVersion ?? "unknown version";
-            var builder = $"DalsaVik {version} is installed";
+            var text = $"DalsaVik {version} is installed";
             if (!string.IsNullOrWhiteSpace(GameRoot))
-                builder += $" in {GameRoot}";
+                text += $" in {GameRoot}";
             if (!string.IsNullOrWhiteSpace(Character))
             {
-                builder += $" and was last seen on {Character}";
+                text += $" and was last seen on {Character}";
                 // Realm is only shown as a suffix of Character, never on its own.
                 if (!string.IsNullOrWhiteSpace(Realm))
-                    builder += $"-{Realm}";
+                    text += $"-{Realm}";
             }
             if (!string.IsNullOrWhiteSpace(Mode))
-                builder += $", mode {(Mode == "instances" ? "instances only" : "always on")}";
+                text += $", mode {(Mode == "instances" ? "instances only" : "always on")}";
             if (Enabled.HasValue)
-                builder += $", addon {(Enabled.Value ? "on" : "off")}";
+                text += $", addon {(Enabled.Value ? "on" : "off")}";
             if (ChatLog.HasValue)
-                builder += $", chat logging {(ChatLog.Value ? "on (with combat logging)" : "off")}";
+                text += $", chat logging {(ChatLog.Value ? "on (with combat logging)" : "off")}";
 
-            return builder + ".";
+            return text + ".";
         }
     }
 }

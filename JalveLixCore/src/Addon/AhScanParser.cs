@@ -183,7 +183,7 @@ public static class AhScanParser
             if (value is not LuaTable scan)
                 continue;
 
-            long ts = (long?)(scan.GetNumber("scannedAt") ?? 0.0) ?? 0L;
+            long ts = (long)(scan.GetNumber("scannedAt") ?? 0.0);
             if (ts <= 0)
                 continue;
 
@@ -244,7 +244,7 @@ public static class AhScanParser
 
         // DedupeKey is already lowercased, so the ignore-case comparison only matters for the keys
         // callers pass in.
-        var keep = new HashSet<string>(uploadedDedupeKeys, StringComparer.OrdinalIgnoreCase);
+        var uploaded = new HashSet<string>(uploadedDedupeKeys, StringComparer.OrdinalIgnoreCase);
 
         string original;
         try
@@ -261,7 +261,7 @@ public static class AhScanParser
         if (snapshots.Count == 0)
             return false;
 
-        var remaining = snapshots.Where(scan => !keep.Contains(scan.DedupeKey)).ToList();
+        var remaining = snapshots.Where(scan => !uploaded.Contains(scan.DedupeKey)).ToList();
         if (remaining.Count == snapshots.Count)
             return false; // Nothing from this file was uploaded yet.
 

@@ -73,16 +73,16 @@ public sealed class JsonUploadHistory : IUploadHistory
             if (file is not null)
             {
                 // Ledger entries are restored before records, in that order.
-                foreach (var l in file.Ledger)
-                    fresh.Remember(l);
-                foreach (var r in file.Records)
-                    fresh.Add(r);
+                foreach (var entry in file.Ledger)
+                    fresh.Remember(entry);
+                foreach (var record in file.Records)
+                    fresh.Add(record);
             }
             else
             {
                 // Older file that was just a list of records.
-                foreach (var r in JsonSerializer.Deserialize<List<UploadRecord>>(raw) ?? [])
-                    fresh.Add(r);
+                foreach (var record in JsonSerializer.Deserialize<List<UploadRecord>>(raw) ?? [])
+                    fresh.Add(record);
             }
             _inner = fresh;
             // -1 marks the older plain-list format. PersistCollapsed then re-parses the raw text

@@ -267,8 +267,8 @@ public sealed class VodDetector : IVodDetector
         if (files is not null && files.FileExists(logPath))
         {
             var times = files.GetTimes(logPath);
-            var end2 = times.LastWrite < times.Created ? times.Created : times.LastWrite;
-            return new LogWindow(logPath, times.Created, end2, uploadId, siteUrl);
+            var fileEnd = times.LastWrite < times.Created ? times.Created : times.LastWrite;
+            return new LogWindow(logPath, times.Created, fileEnd, uploadId, siteUrl);
         }
 
         // Null when either bound is missing and no file system was given or the file does not

@@ -19,10 +19,10 @@ internal static class DesktopSelfTest
         try
         {
             var localAppData = ArgValue(args, "--self-test-local-app-data")
-                ?? JalveLix.Core.Settings.UserDataPaths.GetLocalAppData();
+                ?? UserDataPaths.GetLocalAppData();
             // Migration always runs against localAppData, even when --self-test-data-dir redirects
             // dataDir.
-            var migration = JalveLix.Core.Settings.UserDataPaths.Migrate(localAppData);
+            var migration = UserDataPaths.Migrate(localAppData);
             var dataDir = ArgValue(args, "--self-test-data-dir") ?? migration.DataDirectory;
 
             StartupLog.Write($"self-test-start data-dir={dataDir} local={localAppData}");

@@ -57,7 +57,7 @@ public static class Program
         // exit with the test's code.
         if (IsSelfTest(args))
         {
-            System.Environment.ExitCode = DesktopSelfTest.Run(args);
+            Environment.ExitCode = DesktopSelfTest.Run(args);
             return;
         }
 

@@ -243,19 +243,17 @@ public sealed partial class SettingsWindow : Window
             var text = new TextBlock { TextWrapping = TextWrapping.Wrap, Width = 420, Foreground = new SolidColorBrush(Microsoft.UI.ColorHelper.FromArgb(255, 232, 237, 247)) };
             var source = new Hyperlink();
             source.Inlines.Add(new Run { Text = match.Label });
-            var captured = match.Video.VideoPath;
-            source.Click += (_, _) => _host.OpenVideo(captured);
+            source.Click += (_, _) => _host.OpenVideo(match.Video.VideoPath);
             text.Inlines.Add(source);
             text.Inlines.Add(new Run { Text = "  " + match.Video.Source });
             row.Children.Add(text);
 
-            var captured2 = match;
-            var state = _host.GetVodRowState(captured2);
+            var state = _host.GetVodRowState(match);
             if (state.Kind == "open")
             {
                 var open = new Button { Content = "Open on site", Padding = new Thickness(10, 4, 10, 4) };
                 // When the row state has no upload id, the host is asked for one at click time.
-                open.Click += (_, _) => _host.OpenSession(state.OpenUploadId ?? _host.VodOpenUploadId(captured2));
+                open.Click += (_, _) => _host.OpenSession(state.OpenUploadId ?? _host.VodOpenUploadId(match));
                 row.Children.Add(open);
             }
             else
@@ -276,7 +274,7 @@ public sealed partial class SettingsWindow : Window
                         // afterwards rebuilds the row from the new transfer state.
                         upload.IsEnabled = false;
                         upload.Content = state.Kind == "resume" ? "Resuming…" : "Uploading…";
-                        await _host.UploadVodAsync(captured2);
+                        await _host.UploadVodAsync(match);
                         Render();
                     }
                     catch (Exception e) { StartupLog.Crash("SettingsWindow.UploadVod (handled)", e); }
@@ -427,9 +425,8 @@ public sealed partial class SettingsWindow : Window
         // The button only appears once the scan is uploaded and has a non-blank id to open.
         if (scan.Status == AhScanTransferStatus.Uploaded && !string.IsNullOrWhiteSpace(scan.ScanId))
         {
-            var captured = scan;
             var open = new Button { Content = "Open on site", Padding = new Thickness(10, 4, 10, 4) };
-            open.Click += (_, _) => _host.OpenAuctionScan(captured);
+            open.Click += (_, _) => _host.OpenAuctionScan(scan);
             row.Children.Add(open);
         }
         return row;
@@ -475,28 +472,28 @@ public sealed partial class SettingsWindow : Window
 
     private void ApplyFolderSettings()
     {
-        var s = _host.Settings;
+        var settings = _host.Settings;
         // An empty NumberBox reports NaN, which becomes 3. The value is clamped to 1–30 and then
         // truncated, so 7.9 saves as 7 and 45 as 30.
-        s.IdleMinutes = (int)Math.Clamp(double.IsNaN(IdleMinutes.Value) ? 3 : IdleMinutes.Value, 1, 30);
+        settings.IdleMinutes = (int)Math.Clamp(double.IsNaN(IdleMinutes.Value) ? 3 : IdleMinutes.Value, 1, 30);
         // Null (indeterminate) counts as off here and for UploadChatLoot, but as on for the two
         // auto settings below.
-        s.StartWithWindows = StartWithWindows.IsChecked == true;
-        s.AutoInstallAddon = AutoInstallAddon.IsChecked != false;
-        s.AutoUpdateApp = AutoUpdateApp.IsChecked != false;
-        s.UploadChatLoot = UploadChatLoot.IsChecked == true;
-        s.ExtraFolders = ProcessNames.ParseLines(CustomFolders.Text);
+        settings.StartWithWindows = StartWithWindows.IsChecked == true;
+        settings.AutoInstallAddon = AutoInstallAddon.IsChecked != false;
+        settings.AutoUpdateApp = AutoUpdateApp.IsChecked != false;
+        settings.UploadChatLoot = UploadChatLoot.IsChecked == true;
+        settings.ExtraFolders = ProcessNames.ParseLines(CustomFolders.Text);
         // Process names are normalized before saving and written back to the box at the end, so
         // the box shows exactly what was stored.
-        s.GameProcessNames = ProcessNames.Normalize(ProcessNames.ParseLines(GameProcesses.Text)).ToList();
-        s.VodFolders = ProcessNames.ParseLines(VodFolders.Text);
+        settings.GameProcessNames = ProcessNames.Normalize(ProcessNames.ParseLines(GameProcesses.Text)).ToList();
+        settings.VodFolders = ProcessNames.ParseLines(VodFolders.Text);
         // A blank feed falls back to the default feed; any other value is trimmed.
-        s.UpdateFeedUrl = string.IsNullOrWhiteSpace(UpdateFeedUrl.Text) ? "https://jalvelix.com/download/win/" : UpdateFeedUrl.Text.Trim();
-        s.AuctionRuleset = SelectedRuleset();
-        _host.SaveSettings(s);
+        settings.UpdateFeedUrl = string.IsNullOrWhiteSpace(UpdateFeedUrl.Text) ? "https://jalvelix.com/download/win/" : UpdateFeedUrl.Text.Trim();
+        settings.AuctionRuleset = SelectedRuleset();
+        _host.SaveSettings(settings);
         // Runs after SaveSettings, so the boxes reflect the saved values.
-        GameProcesses.Text = string.Join(Environment.NewLine, s.GameProcessNames);
-        UpdateFeedUrl.Text = s.UpdateFeedUrl;
+        GameProcesses.Text = string.Join(Environment.NewLine, settings.GameProcessNames);
+        UpdateFeedUrl.Text = settings.UpdateFeedUrl;
     }
 
     private void Save_Click(object sender, RoutedEventArgs e)

@@ -41,7 +41,7 @@ internal static class StartupLog
             // The "o" format keeps the UTC offset, so lines from different sessions still sort
             // correctly.
             string line = $"{DateTimeOffset.Now:o} {message}{Environment.NewLine}";
-            System.IO.File.AppendAllText(FilePath, line, System.Text.Encoding.UTF8);
+            File.AppendAllText(FilePath, line, System.Text.Encoding.UTF8);
         }
         catch
         {
@@ -66,7 +66,7 @@ internal static class StartupLog
         try
         {
             Directory.CreateDirectory(DirectoryPath);
-            System.IO.File.AppendAllText(
+            File.AppendAllText(
                 AppLogPath,
                 $"{DateTimeOffset.Now:o} ERROR {detail}{Environment.NewLine}",
                 System.Text.Encoding.UTF8);

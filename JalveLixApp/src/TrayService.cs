@@ -2,6 +2,8 @@ using System;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;
+using JalveLix.Core.Upload;
+using JalveLix.Core.Vod;
 using Microsoft.UI.Xaml;
 using WinRT.Interop;
 
@@ -228,13 +230,11 @@ public sealed class TrayService : IDisposable
     /// These are snapshots taken when the menu is built. HandleCommand indexes them, so a chosen id
     /// maps to the item that was shown even if the host's lists change.
     /// </summary>
-    private System.Collections.Generic.List<JalveLix.Core.Upload.UploadRecord> _menuRecent =
-        new();
+    private List<UploadRecord> _menuRecent = new();
 
-    private System.Collections.Generic.List<JalveLix.Core.Vod.VodMatch> _menuVods = new();
+    private List<VodMatch> _menuVods = new();
 
-    private System.Collections.Generic.List<JalveLix.Core.Upload.AhScanTransfer> _menuAhScans =
-        new();
+    private List<AhScanTransfer> _menuAhScans = new();
 
     private void ShowMenu()
     {
@@ -263,14 +263,14 @@ public sealed class TrayService : IDisposable
         }
 
         // Capped at 5, so the ids are 2000–2004.
-        _menuRecent = System.Linq.Enumerable.ToList(_host.Uploads.Recent(5));
+        _menuRecent = _host.Uploads.Recent(5).ToList();
         if (_menuRecent.Count > 0)
         {
             nint recentMenu = CreatePopupMenu();
             for (int index = 0; index < _menuRecent.Count; index++)
             {
                 var record = _menuRecent[index];
-                string item = System.IO.Path.GetFileName(record.SourcePath);
+                string item = Path.GetFileName(record.SourcePath);
                 if (!string.IsNullOrWhiteSpace(record.UploadId))
                 {
                     item += " — open";
@@ -291,7 +291,7 @@ public sealed class TrayService : IDisposable
         // lost.
         try
         {
-            _menuVods = System.Linq.Enumerable.ToList(_host.FindVodMatches(20));
+            _menuVods = _host.FindVodMatches(20).ToList();
         }
         catch (Exception)
         {
@@ -307,23 +307,23 @@ public sealed class TrayService : IDisposable
         {
             // Up to 20 matches are fetched but only 8 are shown. Each one gets an Open item, plus
             // either a clickable Upload item or a greyed line explaining why it can't upload.
-            int shown = System.Math.Min(_menuVods.Count, 8);
+            int shown = Math.Min(_menuVods.Count, 8);
             for (int index = 0; index < shown; index++)
             {
-                var m = _menuVods[index];
-                AppendMenu(vodMenu, 0, IdVodBase + index, "Open  " + Trim(m.Label, 50));
+                var match = _menuVods[index];
+                AppendMenu(vodMenu, 0, IdVodBase + index, "Open  " + Trim(match.Label, 50));
 
-                if (_host.VodAlreadyUploaded(m))
+                if (_host.VodAlreadyUploaded(match))
                 {
-                    AppendMenu(vodMenu, 1, 0, "Uploaded  " + Trim(m.Label, 50));
+                    AppendMenu(vodMenu, 1, 0, "Uploaded  " + Trim(match.Label, 50));
                 }
-                else if (string.IsNullOrWhiteSpace(m.Log.UploadId) || !_host.IsSignedIn)
+                else if (string.IsNullOrWhiteSpace(match.Log.UploadId) || !_host.IsSignedIn)
                 {
-                    AppendMenu(vodMenu, 1, 0, "Upload  " + Trim(m.Label, 50) + " (sign in and upload the log first)");
+                    AppendMenu(vodMenu, 1, 0, "Upload  " + Trim(match.Label, 50) + " (sign in and upload the log first)");
                 }
                 else
                 {
-                    AppendMenu(vodMenu, 0, IdVodUploadBase + index, "Upload  " + Trim(m.Label, 50));
+                    AppendMenu(vodMenu, 0, IdVodUploadBase + index, "Upload  " + Trim(match.Label, 50));
                 }
             }
         }
@@ -332,7 +332,7 @@ public sealed class TrayService : IDisposable
 
         try
         {
-            _menuAhScans = System.Linq.Enumerable.ToList(_host.AhScans).Take(8).ToList();
+            _menuAhScans = _host.AhScans.Take(8).ToList();
         }
         catch (Exception)
         {
@@ -353,17 +353,17 @@ public sealed class TrayService : IDisposable
                     + " " + transfer.Snapshot.ScannedAt;
                 string state = transfer.Status switch
                 {
-                    JalveLix.Core.Upload.AhScanTransferStatus.Queued => "Queued",
-                    JalveLix.Core.Upload.AhScanTransferStatus.Uploading =>
+                    AhScanTransferStatus.Queued => "Queued",
+                    AhScanTransferStatus.Uploading =>
                         "Uploading " + transfer.Percent + "%",
-                    JalveLix.Core.Upload.AhScanTransferStatus.Uploaded => "Uploaded",
-                    JalveLix.Core.Upload.AhScanTransferStatus.Error =>
+                    AhScanTransferStatus.Uploaded => "Uploaded",
+                    AhScanTransferStatus.Error =>
                         transfer.Error ?? "Error",
                     _ => transfer.Status.ToString(),
                 };
                 // Only finished scans that have a ScanId can be opened. Every other state appears
                 // as a greyed status line.
-                if (transfer.Status == JalveLix.Core.Upload.AhScanTransferStatus.Uploaded
+                if (transfer.Status == AhScanTransferStatus.Uploaded
                     && !string.IsNullOrWhiteSpace(transfer.ScanId))
                 {
                     AppendMenu(ahMenu, 0, IdAhScanBase + index,
@@ -514,11 +514,11 @@ public sealed class TrayService : IDisposable
 
     private static nint LoadIcon()
     {
-        string icon = System.IO.Path.Combine(
+        string icon = Path.Combine(
             AppContext.BaseDirectory,
             "Assets",
             "app.ico");
-        if (System.IO.File.Exists(icon))
+        if (File.Exists(icon))
         {
             const int imageIcon = 1;
             const int loadFromFile = 0x0010;

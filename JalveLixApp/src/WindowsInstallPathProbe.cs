@@ -80,7 +80,7 @@ internal static class WindowsInstallPathProbe
 
     private static void AddUnique(
         List<string> roots,
-        System.Collections.Generic.IEnumerable<string> candidates)
+        IEnumerable<string> candidates)
     {
         foreach (string candidate in candidates)
         {

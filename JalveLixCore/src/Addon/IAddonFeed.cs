@@ -3,7 +3,7 @@ namespace JalveLix.Core.Addon;
 /// <summary>Looks up and downloads the latest helper-addon package.</summary>
 public interface IAddonFeed
 {
-    AddonFeedPackage GetLatest();
+    AddonFeedPackage? GetLatest();
 
     /// <summary>
     /// Takes the package GetLatest returned and returns its whole content as bytes.

@@ -8,7 +8,7 @@ public interface IAppUpdater
 {
     string FeedUrl { get; }
     bool IsInstalled { get; }
-    string CurrentVersion { get; }
+    string? CurrentVersion { get; }
 
     /// <summary>True when a downloaded update is waiting to be applied.</summary>
     bool HasPendingApply { get; }
